@@ -38,6 +38,7 @@ namespace Ixvera.Proglibs.Ipc2
 						TcpClient client = listener.AcceptTcpClient();
 						lock (mServerConnections)
 						{
+							mServerConnections.RemoveAll(ch => !ch.IsConnected);
 							mServerConnections.Add(new ConnectionHandler(client, true, dependencies, instance, factory));
 						}
 					}
