@@ -37,7 +37,7 @@ namespace Ixvera.IFace.Eii
 		}
 
 		/// <summary>
-		/// Each message starts with a protocol version byte and then a function id as int32. Both
+		/// Each message starts with a module byte and then a function id as int32. Both
 		/// must be read in this order before any arguments. Every handled call returns an empty
 		/// reply body.
 		/// </summary>
@@ -45,7 +45,7 @@ namespace Ixvera.IFace.Eii
 		{
 			ByteStream result = null;
 
-			byte protocolVersion = ByteMarshaller.Decode(data.Reader, ch);
+			byte moduleId = ByteMarshaller.Decode(data.Reader, ch);
 			int func = IntMarshaller.Decode(data.Reader, ch);
 			FunctionID functionId = (FunctionID)func;
 			switch (functionId)
@@ -81,17 +81,17 @@ namespace Ixvera.IFace.Eii
 				}					
 				case FunctionID.ENGINEINFORMATIONSERVER_START_COMMUNICATION_SESSION:
 				{
-					int protocolDesignMajor = IntMarshaller.Decode(data.Reader, ch);
-					int protocolDesignMinor = IntMarshaller.Decode(data.Reader, ch);
-					int implementationMajor = IntMarshaller.Decode(data.Reader, ch);
-					int implementationMinor = IntMarshaller.Decode(data.Reader, ch);
+					int version = IntMarshaller.Decode(data.Reader, ch);
+					int release = IntMarshaller.Decode(data.Reader, ch);
+					int level = IntMarshaller.Decode(data.Reader, ch);
+					int patch = IntMarshaller.Decode(data.Reader, ch);
 					// These fields must be decoded in exactly the order the sender wrote them.
 					// Reordering them shifts every later field, including the callback stub id.
-					bool legacyVersion = BoolMarshaller.Decode(data.Reader, ch);
-					IStartCommunicationSessionDone onHandshakeDone = StartCommunicationSessionDoneMarshaller.Decode(data.Reader, ch, mBrokers);
+					bool versionCheckEnabled = BoolMarshaller.Decode(data.Reader, ch);
+					IStartCommunicationSessionDone onDone = StartCommunicationSessionDoneMarshaller.Decode(data.Reader, ch, mBrokers);
 					
 					ch.Free(data);
-					Instance.StartCommunicationSession(protocolDesignMajor, protocolDesignMinor, implementationMajor, implementationMinor, legacyVersion, onHandshakeDone);
+					Instance.StartCommunicationSession(version, release, level, patch, versionCheckEnabled, onDone);
 					
 					int bodySize = 0;
 					result = ch.Allocate(bodySize);					
@@ -100,10 +100,10 @@ namespace Ixvera.IFace.Eii
 				}					
 				case FunctionID.ENGINEINFORMATIONSERVER_STOP_COMMUNICATION_SESSION:
 				{
-					IStopCommunicationSessionDone onSaveDone = StopCommunicationSessionDoneMarshaller.Decode(data.Reader, ch, mBrokers);
+					IStopCommunicationSessionDone onDone = StopCommunicationSessionDoneMarshaller.Decode(data.Reader, ch, mBrokers);
 					
 					ch.Free(data);
-					Instance.StopCommunicationSession(onSaveDone);
+					Instance.StopCommunicationSession(onDone);
 					
 					int bodySize = 0;
 					result = ch.Allocate(bodySize);					
@@ -474,7 +474,7 @@ namespace Ixvera.IFace.Eii
 		{
 			ByteStream result = null;
 
-			byte protocolVersion = ByteMarshaller.Decode(data.Reader, ch);
+			byte moduleId = ByteMarshaller.Decode(data.Reader, ch);
 			int func = IntMarshaller.Decode(data.Reader, ch);
 			FunctionID functionId = (FunctionID)func;
 			switch (functionId)
@@ -757,7 +757,7 @@ namespace Ixvera.IFace.Eii
 		{
 			ByteStream result = null;
 
-			byte protocolVersion = ByteMarshaller.Decode(data.Reader, ch);
+			byte moduleId = ByteMarshaller.Decode(data.Reader, ch);
 			int func = IntMarshaller.Decode(data.Reader, ch);
 			FunctionID functionId = (FunctionID)func;
 			switch (functionId)
