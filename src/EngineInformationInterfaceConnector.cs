@@ -261,12 +261,11 @@ namespace Ixvera.IFace.Eii
 			// the server.
 			ConnectionHandler ch = sInstance.ConnectImpl("EII", host, dependencies);
 			// 9 bytes of header: stub id (4), module byte (1), function id (4). Stub id 0 with
-			// function id 0 addresses the connect call, which the stub answers as
-			// ENGINEINFORMATIONINTERFACE__CONNECT.
+			// the connect function id addresses the connect call.
 			ByteStream sendData = ch.Allocate(9);
 			IntMarshaller.Encode(sendData.Writer, 0, ch);
 			ByteMarshaller.Encode(sendData.Writer, 0, ch);
-			IntMarshaller.Encode(sendData.Writer, 0, ch);
+			IntMarshaller.Encode(sendData.Writer, (int)FunctionID.ENGINEINFORMATIONINTERFACE__CONNECT, ch);
 			ByteStream recvData = ch.Send(sendData, true);
 			// The reply holds the interface id followed by the server version string, and must be
 			// read in that order.

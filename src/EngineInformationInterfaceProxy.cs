@@ -44,12 +44,11 @@ namespace Ixvera.IFace.Eii
 			mDisposed = true;
 			if (mConnectionHandler.IsConnected)
 			{
-				// 13 bytes: the 9-byte header plus the 4-byte count; function id 1 is REMOVE_REF
-				// for this interface.
+				// 13 bytes: the 9-byte header plus the 4-byte count.
 				ByteStream data = mConnectionHandler.Allocate(13);
 				IntMarshaller.Encode(data.Writer, StubId, mConnectionHandler);
 				ByteMarshaller.Encode(data.Writer, mModuleId, mConnectionHandler);
-				IntMarshaller.Encode(data.Writer, 1, mConnectionHandler);
+				IntMarshaller.Encode(data.Writer, (int)FunctionID.ENGINEINFORMATIONINTERFACE__REMOVE_REF, mConnectionHandler);
 				// Sends the whole accumulated count at once, for example 3 after two extra decodes
 				// of the same id, so the server stub drops all of them together.
 				IntMarshaller.Encode(data.Writer, mReferenceCount, mConnectionHandler);
@@ -82,14 +81,13 @@ namespace Ixvera.IFace.Eii
 
 		public IEngineInformationServer GetEngineInformationServer(string client)
 		{
-			// 9-byte header plus the encoded string; function id 2 is
-			// GET_ENGINE_INFORMATION_SERVER.
+			// 9-byte header plus the encoded string.
 			int messageLength = 9;
 			messageLength += StringMarshaller.SizeOf(client);
 			ByteStream send_data_ = mConnectionHandler.Allocate(messageLength);
 			IntMarshaller.Encode(send_data_.Writer, StubId, mConnectionHandler);
 			ByteMarshaller.Encode(send_data_.Writer, mModuleId, mConnectionHandler);
-			IntMarshaller.Encode(send_data_.Writer, 2, mConnectionHandler);
+			IntMarshaller.Encode(send_data_.Writer, (int)FunctionID.ENGINEINFORMATIONINTERFACE_GET_ENGINE_INFORMATION_SERVER, mConnectionHandler);
 			StringMarshaller.Encode(send_data_.Writer, client, mConnectionHandler);
 			ByteStream recv_data_ = mConnectionHandler.Send(send_data_, true);
 			// A null reply means the connection dropped; this call has a result, so it cannot

@@ -336,9 +336,7 @@ namespace Ixvera.IFace.Eii
 			ByteStream bodyData = mConnectionHandler.Allocate(bodySize);
 			IntMarshaller.Encode(bodyData.Writer, this.StubId, mConnectionHandler);
 			ByteMarshaller.Encode(bodyData.Writer, mModuleId, mConnectionHandler);
-			// This literal must equal the FunctionID the receiving stub switches on for this call.
-			// The same holds for 13 to 17 and 19 below.
-			IntMarshaller.Encode(bodyData.Writer, 12, mConnectionHandler);			
+			IntMarshaller.Encode(bodyData.Writer, (int)FunctionID.ENGINEINFORMATIONCLIENT_CONNECTED, mConnectionHandler);			
 
 
 			ByteStream returnValue = mConnectionHandler.Send(bodyData, true);
@@ -355,7 +353,7 @@ namespace Ixvera.IFace.Eii
 			ByteStream bodyData = mConnectionHandler.Allocate(bodySize);
 			IntMarshaller.Encode(bodyData.Writer, this.StubId, mConnectionHandler);
 			ByteMarshaller.Encode(bodyData.Writer, mModuleId, mConnectionHandler);
-			IntMarshaller.Encode(bodyData.Writer, 13, mConnectionHandler);			
+			IntMarshaller.Encode(bodyData.Writer, (int)FunctionID.ENGINEINFORMATIONCLIENT_DISCONNECTED, mConnectionHandler);			
 
 
 			ByteStream returnValue = mConnectionHandler.Send(bodyData, true);
@@ -373,7 +371,7 @@ namespace Ixvera.IFace.Eii
 			ByteStream bodyData = mConnectionHandler.Allocate(bodySize);
 			IntMarshaller.Encode(bodyData.Writer, this.StubId, mConnectionHandler);
 			ByteMarshaller.Encode(bodyData.Writer, mModuleId, mConnectionHandler);
-			IntMarshaller.Encode(bodyData.Writer, 14, mConnectionHandler);			
+			IntMarshaller.Encode(bodyData.Writer, (int)FunctionID.ENGINEINFORMATIONCLIENT_EXECUTE_CONFIGURE_ACTIONS, mConnectionHandler);			
 			
 			ClientDoneNotificationMarshaller.Encode(bodyData.Writer, onDone, mConnectionHandler, mBrokers);
 			
@@ -393,7 +391,7 @@ namespace Ixvera.IFace.Eii
 			ByteStream bodyData = mConnectionHandler.Allocate(bodySize);
 			IntMarshaller.Encode(bodyData.Writer, this.StubId, mConnectionHandler);
 			ByteMarshaller.Encode(bodyData.Writer, mModuleId, mConnectionHandler);
-			IntMarshaller.Encode(bodyData.Writer, 15, mConnectionHandler);			
+			IntMarshaller.Encode(bodyData.Writer, (int)FunctionID.ENGINEINFORMATIONCLIENT_EXECUTE_UNCONFIGURE_ACTIONS, mConnectionHandler);			
 			
 			ClientDoneNotificationMarshaller.Encode(bodyData.Writer, onDone, mConnectionHandler, mBrokers);
 			
@@ -414,7 +412,7 @@ namespace Ixvera.IFace.Eii
 			ByteStream bodyData = mConnectionHandler.Allocate(bodySize);
 			IntMarshaller.Encode(bodyData.Writer, this.StubId, mConnectionHandler);
 			ByteMarshaller.Encode(bodyData.Writer, mModuleId, mConnectionHandler);
-			IntMarshaller.Encode(bodyData.Writer, 16, mConnectionHandler);			
+			IntMarshaller.Encode(bodyData.Writer, (int)FunctionID.ENGINEINFORMATIONCLIENT_ENGINE_INFORMATION_UPDATE, mConnectionHandler);			
 			
 			StringMarshaller.Encode(bodyData.Writer, item , mConnectionHandler);
 			EngineInformationValuesMarshaller.Encode(bodyData.Writer, values , mConnectionHandler, mBrokers);
@@ -432,7 +430,7 @@ namespace Ixvera.IFace.Eii
 			ByteStream bodyData = mConnectionHandler.Allocate(bodySize);
 			IntMarshaller.Encode(bodyData.Writer, this.StubId, mConnectionHandler);
 			ByteMarshaller.Encode(bodyData.Writer, mModuleId, mConnectionHandler);
-			IntMarshaller.Encode(bodyData.Writer, 17, mConnectionHandler);			
+			IntMarshaller.Encode(bodyData.Writer, (int)FunctionID.ENGINEINFORMATIONCLIENT_ENGINE_STATE_UPDATE, mConnectionHandler);			
 			
 			EngineStateMarshaller.Encode(bodyData.Writer, state , mConnectionHandler);
 			
@@ -715,7 +713,7 @@ namespace Ixvera.IFace.Eii
 			ByteStream bodyData = mConnectionHandler.Allocate(bodySize);
 			IntMarshaller.Encode(bodyData.Writer, this.StubId, mConnectionHandler);
 			ByteMarshaller.Encode(bodyData.Writer, mModuleId, mConnectionHandler);
-			IntMarshaller.Encode(bodyData.Writer, 19, mConnectionHandler);			
+			IntMarshaller.Encode(bodyData.Writer, (int)FunctionID.STARTCOMMUNICATIONSESSIONDONE_SIGNAL_DONE, mConnectionHandler);			
 			
 			BoolMarshaller.Encode(bodyData.Writer, versionOk , mConnectionHandler);
 			

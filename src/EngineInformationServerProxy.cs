@@ -46,9 +46,8 @@ namespace Ixvera.IFace.Eii
 				ByteStream data = mConnectionHandler.Allocate(13);
 				IntMarshaller.Encode(data.Writer, StubId, mConnectionHandler);
 				ByteMarshaller.Encode(data.Writer, mModuleId, mConnectionHandler);
-				// Function id 3 is the release call for this interface; the count is sent in full,
-				// as in the interface proxy.
-				IntMarshaller.Encode(data.Writer, 3, mConnectionHandler);
+				IntMarshaller.Encode(data.Writer, (int)FunctionID.ENGINEINFORMATIONSERVER__REMOVE_REF, mConnectionHandler);
+				// The count is sent in full, as in the interface proxy.
 				IntMarshaller.Encode(data.Writer, mReferenceCount, mConnectionHandler);
 				ByteStream ret = mConnectionHandler.Send(data, true);
 				mConnectionHandler.Free(ret);
@@ -77,7 +76,7 @@ namespace Ixvera.IFace.Eii
 			ByteStream send_data_ = mConnectionHandler.Allocate(messageLength);
 			IntMarshaller.Encode(send_data_.Writer, StubId, mConnectionHandler);
 			ByteMarshaller.Encode(send_data_.Writer, mModuleId, mConnectionHandler);
-			IntMarshaller.Encode(send_data_.Writer, 4, mConnectionHandler);
+			IntMarshaller.Encode(send_data_.Writer, (int)FunctionID.ENGINEINFORMATIONSERVER_REGISTER_CLIENT, mConnectionHandler);
 			// The client object is sent as a stub id, so the server can call back into it over
 			// this connection.
 			EngineInformationClientMarshaller.Encode(send_data_.Writer, client,
@@ -105,7 +104,7 @@ namespace Ixvera.IFace.Eii
 			ByteStream send_data_ = mConnectionHandler.Allocate(messageLength);
 			IntMarshaller.Encode(send_data_.Writer, StubId, mConnectionHandler);
 			ByteMarshaller.Encode(send_data_.Writer, mModuleId, mConnectionHandler);
-			IntMarshaller.Encode(send_data_.Writer, 5, mConnectionHandler);
+			IntMarshaller.Encode(send_data_.Writer, (int)FunctionID.ENGINEINFORMATIONSERVER_START_COMMUNICATION_SESSION, mConnectionHandler);
 			IntMarshaller.Encode(send_data_.Writer, version, mConnectionHandler);
 			IntMarshaller.Encode(send_data_.Writer, release, mConnectionHandler);
 			IntMarshaller.Encode(send_data_.Writer, level, mConnectionHandler);
@@ -130,7 +129,7 @@ namespace Ixvera.IFace.Eii
 			ByteStream send_data_ = mConnectionHandler.Allocate(messageLength);
 			IntMarshaller.Encode(send_data_.Writer, StubId, mConnectionHandler);
 			ByteMarshaller.Encode(send_data_.Writer, mModuleId, mConnectionHandler);
-			IntMarshaller.Encode(send_data_.Writer, 6, mConnectionHandler);
+			IntMarshaller.Encode(send_data_.Writer, (int)FunctionID.ENGINEINFORMATIONSERVER_STOP_COMMUNICATION_SESSION, mConnectionHandler);
 			StopCommunicationSessionDoneMarshaller.Encode(send_data_.Writer, onDone,
 				mConnectionHandler, mBrokers);
 			ByteStream recv_data_ = mConnectionHandler.Send(send_data_, true);
@@ -140,7 +139,7 @@ namespace Ixvera.IFace.Eii
 		}
 
 		/// <summary>
-		/// ConfigureEngine and UnconfigureEngine differ only in function id (7 and 8) and share the
+		/// ConfigureEngine and UnconfigureEngine differ only in function id and share the
 		/// same callback type.
 		/// </summary>
 		public void ConfigureEngine(IServerDoneNotification onDone)
@@ -150,7 +149,7 @@ namespace Ixvera.IFace.Eii
 			ByteStream send_data_ = mConnectionHandler.Allocate(messageLength);
 			IntMarshaller.Encode(send_data_.Writer, StubId, mConnectionHandler);
 			ByteMarshaller.Encode(send_data_.Writer, mModuleId, mConnectionHandler);
-			IntMarshaller.Encode(send_data_.Writer, 7, mConnectionHandler);
+			IntMarshaller.Encode(send_data_.Writer, (int)FunctionID.ENGINEINFORMATIONSERVER_CONFIGURE_ENGINE, mConnectionHandler);
 			ServerDoneNotificationMarshaller.Encode(send_data_.Writer, onDone,
 				mConnectionHandler, mBrokers);
 			ByteStream recv_data_ = mConnectionHandler.Send(send_data_, true);
@@ -166,7 +165,7 @@ namespace Ixvera.IFace.Eii
 			ByteStream send_data_ = mConnectionHandler.Allocate(messageLength);
 			IntMarshaller.Encode(send_data_.Writer, StubId, mConnectionHandler);
 			ByteMarshaller.Encode(send_data_.Writer, mModuleId, mConnectionHandler);
-			IntMarshaller.Encode(send_data_.Writer, 8, mConnectionHandler);
+			IntMarshaller.Encode(send_data_.Writer, (int)FunctionID.ENGINEINFORMATIONSERVER_UNCONFIGURE_ENGINE, mConnectionHandler);
 			ServerDoneNotificationMarshaller.Encode(send_data_.Writer, onDone,
 				mConnectionHandler, mBrokers);
 			ByteStream recv_data_ = mConnectionHandler.Send(send_data_, true);
@@ -187,7 +186,7 @@ namespace Ixvera.IFace.Eii
 			ByteStream send_data_ = mConnectionHandler.Allocate(messageLength);
 			IntMarshaller.Encode(send_data_.Writer, StubId, mConnectionHandler);
 			ByteMarshaller.Encode(send_data_.Writer, mModuleId, mConnectionHandler);
-			IntMarshaller.Encode(send_data_.Writer, 9, mConnectionHandler);
+			IntMarshaller.Encode(send_data_.Writer, (int)FunctionID.ENGINEINFORMATIONSERVER_SET_INFORMATON_ITEM_VALUE, mConnectionHandler);
 			StringMarshaller.Encode(send_data_.Writer, item, mConnectionHandler);
 			EngineInformationValuesMarshaller.Encode(send_data_.Writer, value,
 				mConnectionHandler, mBrokers);
@@ -203,7 +202,7 @@ namespace Ixvera.IFace.Eii
 			ByteStream send_data_ = mConnectionHandler.Allocate(messageLength);
 			IntMarshaller.Encode(send_data_.Writer, StubId, mConnectionHandler);
 			ByteMarshaller.Encode(send_data_.Writer, mModuleId, mConnectionHandler);
-			IntMarshaller.Encode(send_data_.Writer, 10, mConnectionHandler);
+			IntMarshaller.Encode(send_data_.Writer, (int)FunctionID.ENGINEINFORMATIONSERVER_SET_ENGINE_STATE, mConnectionHandler);
 			// The engine state needs no brokers because it is encoded as plain data, not as an
 			// interface reference.
 			EngineStateMarshaller.Encode(send_data_.Writer, state,
