@@ -66,7 +66,7 @@ namespace Ixvera.IFace.Eii
             {
                 // 13 bytes: 1 module id, 4 stub id, 4 function id, 4 reference count. Keep this in
                 // step with the encode calls below.
-                int size = 1 /*moduleId*/ + 4 /*StubIdSendledSize*/ + 4 /*FunctionIdSize*/ + 4 /* Size of reference count parameter */;
+                int size = 1 /*moduleId*/ + 4 /*StubIdSize*/ + 4 /*FunctionIdSize*/ + 4 /* Size of reference count parameter */;
                 Ixvera.Proglibs.Ipc2.ByteStream buffer = mConnectionHandler.Allocate(size);
                 // The stub id goes first, ahead of the module id, because the receiving stub reads
                 // module id and function id only after its stub has been found.
@@ -97,7 +97,7 @@ namespace Ixvera.IFace.Eii
         public void SignalDone()
         {
             // 9 bytes: 1 module id, 4 stub id, 4 function id; SignalDone carries no arguments.
-            int size = 1 /*module id*/ + 4 /*StubIdSendledSize*/ + 4 /*FunctionIdSize*/;
+            int size = 1 /*module id*/ + 4 /*StubIdSize*/ + 4 /*FunctionIdSize*/;
             Ixvera.Proglibs.Ipc2.ByteStream buffer = mConnectionHandler.Allocate(size);
             Ixvera.Proglibs.Ipc2.IntMarshaller.Encode(buffer.Writer, StubId, mConnectionHandler);
             Ixvera.Proglibs.Ipc2.ByteMarshaller.Encode(buffer.Writer, mModuleId, mConnectionHandler);

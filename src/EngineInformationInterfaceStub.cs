@@ -42,8 +42,7 @@ namespace Ixvera.IFace.Eii
 			// before this method is called.
 			ByteMarshaller.Decode(data.Reader, ch);
 			int functionId = IntMarshaller.Decode(data.Reader, ch);
-			FunctionID id = (FunctionID) functionId;
-			switch(id)
+			switch((FunctionID) functionId)
 			{
 			case FunctionID.ENGINEINFORMATIONINTERFACE__CONNECT:
 			{

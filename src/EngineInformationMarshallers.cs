@@ -45,10 +45,9 @@ namespace Ixvera.IFace.Eii
 		{
 			ByteStream result = null;
 
-			byte moduleId = ByteMarshaller.Decode(data.Reader, ch);
+			ByteMarshaller.Decode(data.Reader, ch);
 			int func = IntMarshaller.Decode(data.Reader, ch);
-			FunctionID functionId = (FunctionID)func;
-			switch (functionId)
+			switch ((FunctionID)func)
 			{
 				// The amount is the whole count held by the remote proxy when it released, not
 				// always 1. The connection handler applies it so that the stub can be dropped when
@@ -74,8 +73,7 @@ namespace Ixvera.IFace.Eii
 					// held for however long the call takes.
 					Instance.RegisterClient(client);
 					
-					int bodySize = 0;
-					result = ch.Allocate(bodySize);					
+					result = ch.Allocate(0);					
 					
 					break;
 				}					
@@ -93,8 +91,7 @@ namespace Ixvera.IFace.Eii
 					ch.Free(data);
 					Instance.StartCommunicationSession(version, release, level, patch, versionCheckEnabled, onDone);
 					
-					int bodySize = 0;
-					result = ch.Allocate(bodySize);					
+					result = ch.Allocate(0);					
 					
 					break;
 				}					
@@ -105,8 +102,7 @@ namespace Ixvera.IFace.Eii
 					ch.Free(data);
 					Instance.StopCommunicationSession(onDone);
 					
-					int bodySize = 0;
-					result = ch.Allocate(bodySize);					
+					result = ch.Allocate(0);					
 					
 					break;
 				}					
@@ -117,8 +113,7 @@ namespace Ixvera.IFace.Eii
 					ch.Free(data);
 					Instance.ConfigureEngine(onDone);
 					
-					int bodySize = 0;
-					result = ch.Allocate(bodySize);					
+					result = ch.Allocate(0);					
 					
 					break;
 				}					
@@ -129,8 +124,7 @@ namespace Ixvera.IFace.Eii
 					ch.Free(data);
 					Instance.UnconfigureEngine(onDone);
 					
-					int bodySize = 0;
-					result = ch.Allocate(bodySize);					
+					result = ch.Allocate(0);					
 					
 					break;
 				}					
@@ -142,8 +136,7 @@ namespace Ixvera.IFace.Eii
 					ch.Free(data);
 					Instance.SetInformatonItemValue(item, values);
 					
-					int bodySize = 0;
-					result = ch.Allocate(bodySize);					
+					result = ch.Allocate(0);					
 					
 					break;
 				}					
@@ -154,8 +147,7 @@ namespace Ixvera.IFace.Eii
 					ch.Free(data);
 					Instance.SetEngineState(state);
 					
-					int bodySize = 0;
-					result = ch.Allocate(bodySize);					
+					result = ch.Allocate(0);					
 					
 					break;
 				}					
@@ -304,8 +296,7 @@ namespace Ixvera.IFace.Eii
 			if (mConnectionHandler.IsConnected)
 			{
 				// 13 = 4 (stub id) + 1 (module id) + 4 (function id) + 4 (reference count).
-				int removeRefSize = 13;
-				ByteStream bodyData= mConnectionHandler.Allocate(removeRefSize);
+				ByteStream bodyData= mConnectionHandler.Allocate(13);
 				IntMarshaller.Encode(bodyData.Writer, StubId, mConnectionHandler);
 				ByteMarshaller.Encode(bodyData.Writer, mModuleId, mConnectionHandler);
 				IntMarshaller.Encode(bodyData.Writer, (int)FunctionID.ENGINEINFORMATIONCLIENT__REMOVE_REF, mConnectionHandler);
@@ -472,10 +463,9 @@ namespace Ixvera.IFace.Eii
 		{
 			ByteStream result = null;
 
-			byte moduleId = ByteMarshaller.Decode(data.Reader, ch);
+			ByteMarshaller.Decode(data.Reader, ch);
 			int func = IntMarshaller.Decode(data.Reader, ch);
-			FunctionID functionId = (FunctionID)func;
-			switch (functionId)
+			switch ((FunctionID)func)
 			{
 				// The same release protocol as the server stub. The amount is the remote proxy's
 				// full count.
@@ -493,8 +483,7 @@ namespace Ixvera.IFace.Eii
 					ch.Free(data);
 					Instance.Connected();
 					
-					int bodySize = 0;
-					result = ch.Allocate(bodySize);					
+					result = ch.Allocate(0);					
 					
 					break;
 				}					
@@ -504,8 +493,7 @@ namespace Ixvera.IFace.Eii
 					ch.Free(data);
 					Instance.Disconnected();
 					
-					int bodySize = 0;
-					result = ch.Allocate(bodySize);					
+					result = ch.Allocate(0);					
 					
 					break;
 				}					
@@ -516,8 +504,7 @@ namespace Ixvera.IFace.Eii
 					ch.Free(data);
 					Instance.ExecuteConfigureActions(onDone);
 					
-					int bodySize = 0;
-					result = ch.Allocate(bodySize);					
+					result = ch.Allocate(0);					
 					
 					break;
 				}					
@@ -528,8 +515,7 @@ namespace Ixvera.IFace.Eii
 					ch.Free(data);
 					Instance.ExecuteUnconfigureActions(onDone);
 					
-					int bodySize = 0;
-					result = ch.Allocate(bodySize);					
+					result = ch.Allocate(0);					
 					
 					break;
 				}					
@@ -541,8 +527,7 @@ namespace Ixvera.IFace.Eii
 					ch.Free(data);
 					Instance.EngineInformationUpdate(item, values);
 					
-					int bodySize = 0;
-					result = ch.Allocate(bodySize);					
+					result = ch.Allocate(0);					
 					
 					break;
 				}					
@@ -553,8 +538,7 @@ namespace Ixvera.IFace.Eii
 					ch.Free(data);
 					Instance.EngineStateUpdate(state);
 					
-					int bodySize = 0;
-					result = ch.Allocate(bodySize);					
+					result = ch.Allocate(0);					
 					
 					break;
 				}					
@@ -684,8 +668,7 @@ namespace Ixvera.IFace.Eii
 			mDisposed = true;
 			if (mConnectionHandler.IsConnected)
 			{
-				int removeRefSize = 13;
-				ByteStream bodyData= mConnectionHandler.Allocate(removeRefSize);
+				ByteStream bodyData= mConnectionHandler.Allocate(13);
 				IntMarshaller.Encode(bodyData.Writer, StubId, mConnectionHandler);
 				ByteMarshaller.Encode(bodyData.Writer, mModuleId, mConnectionHandler);
 				IntMarshaller.Encode(bodyData.Writer, (int)FunctionID.STARTCOMMUNICATIONSESSIONDONE__REMOVE_REF, mConnectionHandler);
@@ -755,10 +738,9 @@ namespace Ixvera.IFace.Eii
 		{
 			ByteStream result = null;
 
-			byte moduleId = ByteMarshaller.Decode(data.Reader, ch);
+			ByteMarshaller.Decode(data.Reader, ch);
 			int func = IntMarshaller.Decode(data.Reader, ch);
-			FunctionID functionId = (FunctionID)func;
-			switch (functionId)
+			switch ((FunctionID)func)
 			{
 				case FunctionID.STARTCOMMUNICATIONSESSIONDONE__REMOVE_REF:
 					int amount = IntMarshaller.Decode(data.Reader, ch);
@@ -775,8 +757,7 @@ namespace Ixvera.IFace.Eii
 					ch.Free(data);
 					Instance.SignalDone(versionOk);
 					
-					int bodySize = 0;
-					result = ch.Allocate(bodySize);					
+					result = ch.Allocate(0);					
 					
 					break;
 				}					

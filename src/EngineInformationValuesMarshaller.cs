@@ -45,12 +45,12 @@ namespace Ixvera.IFace.Eii
             {
                 throw new InvalidDataException("Invalid element count: " + size);
             }
-            List<int> replyTo = new List<int>();
+            List<int> values = new List<int>();
             for (int i = 0; i < size; i++)
             {
-                replyTo.Add(IntMarshaller.Decode(data, ch));
+                values.Add(IntMarshaller.Decode(data, ch));
             }
-            return replyTo;
+            return values;
         }
         #endregion
     }

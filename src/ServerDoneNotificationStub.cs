@@ -60,10 +60,9 @@ namespace Ixvera.IFace.Eii
             Ixvera.Proglibs.Ipc2.ByteStream returnValue = null;
 			// The module id is read only to move the reader forward; the switch decides on the
 			// function id alone.
-			byte moduleId = Ixvera.Proglibs.Ipc2.ByteMarshaller.Decode(data.Reader, ch);
+			Ixvera.Proglibs.Ipc2.ByteMarshaller.Decode(data.Reader, ch);
 
             int methodNumber = Ixvera.Proglibs.Ipc2.IntMarshaller.Decode(data.Reader, ch);
-            Ixvera.IFace.Eii.FunctionID functionId = (Ixvera.IFace.Eii.FunctionID)methodNumber;
             switch((Ixvera.IFace.Eii.FunctionID)methodNumber)
             {
                 case Ixvera.IFace.Eii.FunctionID.SERVERDONENOTIFICATION__REMOVE_REF:
@@ -83,8 +82,7 @@ namespace Ixvera.IFace.Eii
 				  // takes no arguments and nothing more is read from it.
 				  ch.Free(data);
 				  Instance.SignalDone();
-				  int returnSize = 0;
-				  returnValue = ch.Allocate(returnSize);
+				  returnValue = ch.Allocate(0);
 				  break;
 				}
 
