@@ -5,7 +5,7 @@ using Ixvera.Proglibs.Ipc2;
 namespace Ixvera.IFace.Eii.Tests
 {
 	/// <summary>
-	/// The caller's server: it writes each call into the log and answers as the jobs say.
+	/// The caller's server: it writes each call into the log and answers as the tests expect.
 	/// </summary>
 	internal class Engine : IEngineInformationInterface, IEngineInformationServer, IClientDoneNotification
 	{

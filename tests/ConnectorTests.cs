@@ -10,11 +10,11 @@ using Xunit;
 namespace Ixvera.IFace.Eii.Tests
 {
 	/// <summary>
-	/// The jobs of ../shared/JOBS.md through the connector and a real connection; they share the
-	/// service's port, so they run one after another.
+	/// A caller's calls through the connector and a real connection; they share the service's
+	/// port, so they run one after another.
 	/// </summary>
 	[Collection("Eii port")]
-	public class JobTests : IDisposable
+	public class ConnectorTests : IDisposable
 	{
 		private readonly Engine mEngine = new Engine();
 		private readonly CountingBroker mBroker = new CountingBroker();
